@@ -1,0 +1,10 @@
+enum LauncherState
+{
+    Checking,
+    NotInstalled,
+    Updating,
+    Ready,
+    Failed,
+    Moving,
+    Uninstalling,
+}
