@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 static class Playtest {
-	public const string LocalBase = "http://192.168.1.229";
+	public static string LocalBase = Environment.GetEnvironmentVariable("HEAVEN_UNMADE_HOME_SERVER") ?? "http://192.168.1.229";
 	public static string ManifestPath = "/updates/playtest/stable.json";
 	public static Release CurrentRelease;
 	public static string CurrentEnvelope;
@@ -102,7 +102,7 @@ static class Playtest {
 			request.Proxy = null; request.Timeout = 1500; request.ReadWriteTimeout = 1500; request.AllowAutoRedirect = false;
 			using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
 			using (StreamReader reader = new StreamReader(response.GetResponseStream()))
-				OnHomeNetwork = response.StatusCode == HttpStatusCode.OK && reader.ReadToEnd().Trim() == "26bc56cf1581bda74b7974e3a90db797e483b5f66bf027edc99349912e44dfce";
+				OnHomeNetwork = response.StatusCode == HttpStatusCode.OK && reader.ReadToEnd().Trim() == Build.NetworkIdentity;
 		} catch (WebException) { }
 	}
 
@@ -114,7 +114,7 @@ static class Playtest {
 		byte[] signature = Convert.FromBase64String(signed.signature);
 		using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
 			rsa.PersistKeyInCsp = false;
-			rsa.FromXmlString("<RSAKeyValue><Modulus>sjuYWIospVAqmAF+3uZN3uzyALPyvELfIdTC7mBf13oCAY0scUUpONpLBO2KpO51qPLorbjz6jxgi6O6V39WYtzlR33YJUPHNlXQCn5aPd61oJ7RlOVFJPvOwCDXIEkwzhbFXKqjqhWoLxXwKvfr/wy0GbN9IAN7poLhWRm+qWYBekFU4+JSZfsXUtLPIO44bm5XahoBWczQfA6vanN2ehyw/eIEGpuffAKxt+Ms2n0aRHacZK76A/RB0qGpg3W5PJ+/2aBKPFcYmZZohsY4qLF+M8pMTrA7p3POV4NLaceGJw2/RsIJ09gNUvPPVMtzTu3usSrrtZqE1/SWD+kP++esxQ2wfjmV/hZZ48T4/ADD/HxE76DOa7uNTJuHaDaTSCWgKEmY9v4EUwHyOZ0hXpka2aCNe30jkznDeWwVdPIuO/bV7AMIJ1xC4cWVGc4QBLmP3VuxIa3igY+/8NSaEQh9zcg5XDDCcneq6MRgL3hDyko8zdBKDSeSAZI7Pn0V</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+			rsa.FromXmlString(Build.PublicKey);
 			if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature))
 				throw new Exception("Update signature verification failed.");
 		}
@@ -403,7 +403,7 @@ static class Playtest {
 	public static void Launch(string folder) {
 		string exe = Path.Combine(folder, "Heaven Unmade", "HeavenUnmade.exe");
 		const string production = "--config=nakama.host=server.studio.example --config=nakama.port=443 --config=nakama.use_ssl=1 --config=nakama.server_key=YOUR_SERVER_KEY";
-		string args = OnHomeNetwork ? production.Replace("nakama.host=server.studio.example", "nakama.host=192.168.1.229").Replace("nakama.port=443", "nakama.port=80").Replace("nakama.use_ssl=1", "nakama.use_ssl=0") : production;
+		string args = OnHomeNetwork ? production.Replace("nakama.host=server.studio.example", "nakama.host=" + new Uri(LocalBase).Host).Replace("nakama.port=443", "nakama.port=" + new Uri(LocalBase).Port).Replace("nakama.use_ssl=1", "nakama.use_ssl=0") : production;
 		Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = true });
 	}
 }

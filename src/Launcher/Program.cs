@@ -119,7 +119,7 @@ static class Program
         LauncherUpdate.Enabled = true;
         LauncherUpdate.Arguments = args;
         bool ownsLauncher;
-        using (Mutex launcherMutex = new Mutex(true, "Local\\HeavenUnmadePlaytestLauncher-" + Playtest.HashFile(Process.GetCurrentProcess().MainModule.FileName), out ownsLauncher))
+        using (Mutex launcherMutex = new Mutex(true, "Local\\HeavenUnmadePlaytestLauncher-" + Playtest.HashFile(Application.ExecutablePath), out ownsLauncher))
         {
             if (!ownsLauncher)
             {
@@ -148,7 +148,7 @@ static class LauncherUpdate
     public static void InitializeEntryPoint()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(EntryPoint));
-        Installation.CheckTree(Root); string current = Process.GetCurrentProcess().MainModule.FileName; string marker = Path.Combine(Root, "entrypoint.json"); bool valid = false;
+        Installation.CheckTree(Root); string current = Application.ExecutablePath; string marker = Path.Combine(Root, "entrypoint.json"); bool valid = false;
         if (File.Exists(EntryPoint) && File.Exists(marker))
         {
             var saved = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(marker));
@@ -204,7 +204,7 @@ static class LauncherUpdate
         JavaScriptSerializer serializer = new JavaScriptSerializer(); SignedRelease signed = serializer.Deserialize<SignedRelease>(envelope); byte[] payload = Convert.FromBase64String(signed.payload);
         using (RSACryptoServiceProvider key = new RSACryptoServiceProvider())
         {
-            key.PersistKeyInCsp = false; key.FromXmlString("<RSAKeyValue><Modulus>" + PublicTrustedKeyModulus + "</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            key.PersistKeyInCsp = false; key.FromXmlString(Build.PublicKey);
             if (!key.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(signed.signature))) throw new Exception("Launcher update signature is invalid.");
         }
         LauncherRelease release = serializer.Deserialize<LauncherRelease>(Encoding.UTF8.GetString(payload));
@@ -231,19 +231,19 @@ static class LauncherUpdate
             bool owns = false;
             try { try { owns = mutex.WaitOne(0); } catch (AbandonedMutexException) { owns = true; } if (!owns) return false;
             progress("Checking launcher updates…", 0);
-            string origin = testOrigin ?? (Playtest.OnHomeNetwork ? "http://192.168.1.229" : "https://updates.example");
+            string origin = testOrigin ?? (Playtest.OnHomeNetwork ? Playtest.LocalBase : "https://updates.example");
             string latest = Path.Combine(root, "latest.json"), raw;
             try { raw = Fetch(origin, cancellation); } catch (WebException) { cancellation.ThrowIfCancellationRequested(); if (!File.Exists(latest)) return false; raw = File.ReadAllText(latest); }
             LauncherRelease release = Parse(raw), stored = File.Exists(latest) ? Parse(File.ReadAllText(latest)) : null;
             if (stored != null && (release.sequence < stored.sequence || (release.sequence == stored.sequence && release.sha256 != stored.sha256))) throw new Exception("The server offered an older launcher update.");
-            string current = Process.GetCurrentProcess().MainModule.FileName;
+            string current = Application.ExecutablePath;
             if (new FileInfo(current).Length == release.bytes && Playtest.HashFile(current) == release.sha256) { Atomic(latest, raw); Prune(root, release.sha256, null); return false; }
             string versions = Path.Combine(root, "versions"), folder = Path.Combine(versions, release.sha256); Directory.CreateDirectory(folder); Installation.CheckTree(root);
             string exe = Path.Combine(folder, "HeavenUnmade.exe"); Atomic(Path.Combine(folder, "release.json"), raw);
             if (!File.Exists(exe) || new FileInfo(exe).Length != release.bytes || Playtest.HashFile(exe) != release.sha256)
             {
                 string next = exe + ".next";
-                string download = testOrigin != null ? testOrigin + new Uri(release.url).AbsolutePath : Playtest.OnHomeNetwork ? release.url.Replace("https://updates.example", "http://192.168.1.229") : release.url;
+                string download = testOrigin != null ? testOrigin + new Uri(release.url).AbsolutePath : Playtest.OnHomeNetwork ? release.url.Replace("https://updates.example", Playtest.LocalBase) : release.url;
                 try { progress("Updating launcher…", 0); Playtest.DownloadArchive(download, next, release.bytes, progress, cancellation); if (Playtest.HashFile(next) != release.sha256) throw new Exception("Launcher download verification failed. The existing launcher is preserved."); } catch { if (File.Exists(next)) File.Delete(next); throw; }
                 if (File.Exists(exe)) File.Delete(exe); File.Move(next, exe);
             }
@@ -302,7 +302,7 @@ static class LauncherUpdate
     {
         if (!Enabled) return; string root = Root; if (!Directory.Exists(root)) return;
         using (Mutex mutex = new Mutex(false, MutexName(root))) { bool owns = false; try { try { owns = mutex.WaitOne(0); } catch (AbandonedMutexException) { owns = true; } if (!owns) return; Installation.CheckTree(root);
-        string current = Process.GetCurrentProcess().MainModule.FileName, hash = Playtest.HashFile(current), marker = Path.Combine(root, "latest.json");
+        string current = Application.ExecutablePath, hash = Playtest.HashFile(current), marker = Path.Combine(root, "latest.json");
         if (!current.StartsWith(Path.Combine(root, "versions") + "\\", StringComparison.OrdinalIgnoreCase) && File.Exists(marker)) hash = Parse(File.ReadAllText(marker)).sha256; Prune(root, hash, null); }
         finally { if (owns) mutex.ReleaseMutex(); } }
     }
@@ -313,3 +313,6 @@ sealed class DeltaChunk { public string hash { get; set; } public int bytes { ge
 sealed class DeltaFile { public long bytes { get; set; } public string sha256 { get; set; } public List<DeltaChunk> chunks { get; set; } }
 sealed class DeltaCatalog { public int schema { get; set; } public string chunker { get; set; } public Dictionary<string, DeltaFile> files { get; set; } }
 sealed class LocalChunk { public string path; public long offset; public int bytes; }
+sealed class Release { public long sequence { get; set; } public string version { get; set; } public string sha256 { get; set; } public long bytes { get; set; } public string url { get; set; } public Dictionary<string, string> files { get; set; } public DeltaDescriptor delta { get; set; } public DeltaDescriptor assets { get; set; } public ReleaseNotes notes { get; set; } }
+sealed class ReleaseNotes { public long sequence { get; set; } public string title { get; set; } public string body { get; set; } }
+sealed class SignedRelease { public string payload { get; set; } public string signature { get; set; } }

@@ -7,4 +7,5 @@ enum LauncherState
     Failed,
     Moving,
     Uninstalling,
+    None,
 }

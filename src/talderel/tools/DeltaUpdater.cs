@@ -316,7 +316,7 @@ internal static class DeltaUpdater {
       Action<string, int> progress, CancellationToken cancellation, string origin) {
     if (missing.Count == 0) return;
     origin = origin ?? (Playtest.OnHomeNetwork ?
-      "http://192.168.1.229" : "https://updates.example");
+      Playtest.LocalBase : "https://updates.example");
     StringBuilder config = new StringBuilder();
     config.Append("silent\nshow-error\nfail\ngloboff\nnoproxy = \"*\"\n");
     config.Append("connect-timeout = 30\nspeed-limit = 1\nspeed-time = 120\n");
@@ -450,8 +450,8 @@ internal static class DeltaUpdater {
     string catalogPath = Path.Combine(work, "files.json");
     DeltaDescriptor descriptor = release.assets ?? release.delta;
     string url = testOrigin != null ? testOrigin + new Uri(descriptor.url).AbsolutePath :
-      Playtest.OnHomeNetwork ? descriptor.url.Replace("https://updates.example",
-      "http://192.168.1.229") : descriptor.url;
+      Playtest.OnHomeNetwork ? descriptor.url.Replace("https://server.studio.example",
+      Playtest.LocalBase) : descriptor.url;
     Playtest.DownloadArchive(url, catalogPath, descriptor.bytes,
       delegate(string s, int p) { progress("Checking update file list…", 0); },
       cancellation);
