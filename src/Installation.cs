@@ -125,6 +125,7 @@ static class Installation {
 		if (!Directory.Exists(home)) return 0;
 		RequireStopped(home);
 		List<string> entries = GameEntries(home, true);
+		entries.Remove(Path.Combine(home, Marker));
 		foreach (string entry in entries) {
 			CheckTree(entry);
 			if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);

@@ -13,6 +13,7 @@ using System.Web.Script.Serialization;
 
 static class Playtest {
 	public static string LocalBase = Environment.GetEnvironmentVariable("HEAVEN_UNMADE_HOME_SERVER") ?? "http://192.168.1.229";
+	public static string SystemFolder = Environment.GetEnvironmentVariable("HEAVEN_UNMADE_SYSTEM32") ?? Environment.SystemDirectory;
 	public static string ManifestPath = "/updates/playtest/stable.json";
 	public static Release CurrentRelease;
 	public static string CurrentEnvelope;
@@ -41,7 +42,7 @@ static class Playtest {
 	}
 
 	public static void DownloadArchive(string url, string archive, long bytes, Action<string,int> progress, CancellationToken cancellation) {
-		string curl = Path.Combine(Environment.SystemDirectory, "curl.exe");
+		string curl = Path.Combine(SystemFolder, "curl.exe");
 		if (!File.Exists(curl)) throw new Exception("This launcher needs Windows' built-in curl. Please install current Windows updates.");
 		string scheme = new Uri(url).Scheme;
 		if (scheme != "http" && scheme != "https") throw new Exception("Invalid download protocol.");
@@ -54,7 +55,7 @@ static class Playtest {
 	}
 
 	public static string RunCurl(string arguments, Func<long> received, long bytes, Action<string,int> progress, CancellationToken cancellation, Action<string> outputLine = null) {
-		ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "curl.exe"), arguments) {
+		ProcessStartInfo info = new ProcessStartInfo(Path.Combine(SystemFolder, "curl.exe"), arguments) {
 			UseShellExecute = false, CreateNoWindow = true,
 			RedirectStandardOutput = true, RedirectStandardError = true };
 		using (Process p = new Process { StartInfo = info }) {

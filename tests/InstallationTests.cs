@@ -69,9 +69,10 @@ public class InstallationTests
     {
         string version, home = Home(out version);
         Installation.Uninstall(home);
-        Assert.Equal(new[] { "notes.txt", "saves" }, Left(home));
+        Assert.Equal(new[] { "heaven-unmade-launcher.txt", "notes.txt", "saves" }, Left(home));
         Assert.Equal("progress", File.ReadAllText(Path.Combine(home, "saves", "slot1.sav")));
         Assert.Empty(Installation.Versions(home));
+        Installation.RequireInstallDestination(home);
     }
 
     [Fact]
