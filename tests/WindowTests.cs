@@ -58,7 +58,7 @@ public class WindowTests
                 Until(() => window.State == LauncherState.Ready);
                 window.PlayButton.PerformClick();
                 string launched = Path.Combine(home, second, "Heaven Unmade", "launched-with.txt");
-                Until(() => File.Exists(launched));
+                Until(() => File.Exists(launched) && new FileInfo(launched).Length > 0);
                 Assert.Contains("--config=nakama.host=127.0.0.1 --config=nakama.port=" + new Uri(stand.Url).Port + " --config=nakama.use_ssl=0", File.ReadAllText(launched));
             }
         }
