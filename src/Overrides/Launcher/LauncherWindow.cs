@@ -35,7 +35,7 @@ internal sealed class LauncherWindow : Form
   SetStyle(ControlStyles.UserPaint|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);
   Text="Heaven Unmade Launcher";AutoScaleMode=AutoScaleMode.None;FormBorderStyle=FormBorderStyle.None;StartPosition=FormStartPosition.CenterScreen;
   BackColor=Color.FromArgb(15,13,20);ForeColor=Skin.Ivory;Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-  using(Stream bg=Assembly.GetExecutingAssembly().GetManifestResourceStream("Launcher.Background")){if(bg!=null)artwork=new Bitmap(bg);} 
+  using(Stream bg=Assembly.GetExecutingAssembly().GetManifestResourceStream("Launcher.Background")){if(bg!=null)using(Bitmap image=new Bitmap(bg))artwork=new Bitmap(image);} 
   try{InstallRoot=Installation.Load();}catch{InstallRoot=Installation.DefaultRoot;}
   Controls.AddRange(new Control[]{Notes,PlayButton,GearButton,minimize,close});
   minimize.Click+=delegate{WindowState=FormWindowState.Minimized;};
