@@ -162,8 +162,8 @@ static class Playtest {
 	public static string SafePath(string root, string relative) {
 		if (String.IsNullOrEmpty(relative) || Path.IsPathRooted(relative) || relative.Contains(":"))
 			throw new Exception("Invalid update file path.");
-		string manifestPath = relative.Replace('\\', '/');
-		foreach (string component in manifestPath.Split('/')) {
+		string normalized = relative.Replace('\\', '/');
+		foreach (string component in normalized.Split('/')) {
 			if (component.Length == 0 || component == "." || component == ".." || component.EndsWith(".") || component.EndsWith(" ") ||
 				component.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ||
 				System.Text.RegularExpressions.Regex.IsMatch(component, "^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])(\\.|$)",

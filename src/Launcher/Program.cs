@@ -248,10 +248,10 @@ static class LauncherUpdate
                 if (File.Exists(exe)) File.Delete(exe); File.Move(next, exe);
             }
             string token = Guid.NewGuid().ToString("N"), ready = Path.Combine(root, "ready-" + token);
-            StringBuilder raw_arguments = new StringBuilder(); foreach (string original in Arguments) raw_arguments.Append(Playtest.QuoteArgument(original)).Append(' '); raw_arguments.Append("--launcher-handoff ").Append(token);
+            StringBuilder arguments = new StringBuilder(); foreach (string original in Arguments) arguments.Append(Playtest.QuoteArgument(original)).Append(' '); arguments.Append("--launcher-handoff ").Append(token);
             progress("Reopening the updated launcher…", 100);
             Process child;
-            try { child = Process.Start(new ProcessStartInfo(exe, raw_arguments.ToString()) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = folder }); }
+            try { child = Process.Start(new ProcessStartInfo(exe, arguments.ToString()) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = folder }); }
             catch (Win32Exception) { progress("Launcher update could not start; continuing with this launcher.", 0); return false; }
             using (child)
             {

@@ -179,9 +179,9 @@ internal static class DeltaUpdater {
           if (!assets || chunk.bytes > 16 || chunk.inline.Length > 24 || chunk.packed != 0)
             throw new Exception("Invalid literal data.");
           byte[] inline = Convert.FromBase64String(chunk.inline);
-          using (SHA256 sha0 = SHA256.Create())
+          using (SHA256 sha = SHA256.Create())
             if (inline.Length != chunk.bytes || BitConverter.ToString(
-                sha0.ComputeHash(inline)).Replace("-", "").ToLowerInvariant() != chunk.hash)
+                sha.ComputeHash(inline)).Replace("-", "").ToLowerInvariant() != chunk.hash)
               throw new Exception("Invalid literal hash.");
         } else if (chunk.packed < 1) throw new Exception("Invalid packed size.");
         DeltaChunk existing;
@@ -425,8 +425,8 @@ internal static class DeltaUpdater {
     // installation concurrently.  The mutex name is deliberately tied only to
     // the canonical home folder.
     string key;
-    using (SHA256 sha0 = SHA256.Create())
-      key = BitConverter.ToString(sha0.ComputeHash(Encoding.UTF8.GetBytes(
+    using (SHA256 sha = SHA256.Create())
+      key = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(
         Path.GetFullPath(home).ToLowerInvariant()))).Replace("-", "");
     using (Mutex mutex = new Mutex(false, @"Local\HeavenUnmadeUpdate-" + key)) {
       bool locked = false;
@@ -505,21 +505,21 @@ internal static class DeltaUpdater {
     foreach (string hash in new List<string>(all.Keys)) if (local.ContainsKey(hash)) all.Remove(hash);
     foreach (string hash in new List<string>(all.Keys)) {
       DeltaChunk chunk = all[hash];
-      string guiPath = Path.Combine(cache, hash + ".gz"),
-        partPath = guiPath + ".part";
-      bool ready = ValidObject(guiPath, chunk);
+      string path = Path.Combine(cache, hash + ".gz"),
+        partPath = path + ".part";
+      bool ready = ValidObject(path, chunk);
       // A response can be complete even when the caller is cancelled just as
       // the worker process exits.  Finish that small rename without another
       // network request instead of discarding the download.
       if (!ready && ValidObject(partPath, chunk)) {
-        if (File.Exists(guiPath)) File.Delete(guiPath);
-        File.Move(partPath, guiPath); ready = true;
+        if (File.Exists(path)) File.Delete(path);
+        File.Move(partPath, path); ready = true;
       }
       if (ready) {
         if (File.Exists(partPath)) File.Delete(partPath); // stale duplicate
         cachedTotal += chunk.packed; all.Remove(hash);
       } else {
-        if (File.Exists(guiPath)) File.Delete(guiPath); // malformed cache
+        if (File.Exists(path)) File.Delete(path); // malformed cache
         if (File.Exists(partPath) && new FileInfo(partPath).Length >= chunk.packed)
           File.Delete(partPath);
       }
