@@ -266,8 +266,7 @@ static class Playtest {
 	public static string Prepare(Action<string,int> progress, string testHome = null, CancellationToken cancellation = default(CancellationToken)) {
 		progress("Finding the playtest server…", 0); DetectNetwork();
 		progress("Checking the latest game version…", 0); Latest();
-		string localCommunalApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-		string home = testHome ?? Path.Combine(localCommunalApp, "HeavenUnmadePlaytest");
+		string home = testHome ?? Installation.DefaultRoot;
 		return PrepareRelease(progress, home, cancellation);
 	}
 

@@ -111,8 +111,8 @@ internal sealed class LauncherWindow : Form
   operation=true;readyFolder=null;SetState(LauncherState.Updating,"Preparing your game…",0);
   try
   {
-   string built=await Task.Run(delegate(){return Playtest.PrepareRelease(Progress,InstallRoot,cancellation.Token);});
-   readyFolder=built;cancellation.Token.ThrowIfCancellationRequested();
+   readyFolder=await Task.Run(delegate(){return Playtest.PrepareRelease(Progress,InstallRoot,cancellation.Token);});
+   cancellation.Token.ThrowIfCancellationRequested();
    Installation.Save(InstallRoot);LauncherUpdate.Cleanup();operation=false;SetState(LauncherState.Ready,"Ready to play",100);
   }
   catch(OperationCanceledException){}
