@@ -121,7 +121,7 @@ static class Playtest {
 		}
 		Release r = serializer.Deserialize<Release>(Encoding.UTF8.GetString(payload));
 		Uri url;
-		if (r.sequence < 1 || r.bytes < 1 || r.bytes > 34359738368L || !IsHash(r.sha256) ||
+		if (r.sequence < 1 || r.bytes < 1 || r.bytes > DeltaUpdater.MaximumInstallBytes || !IsHash(r.sha256) ||
 			!Uri.TryCreate(r.url, UriKind.Absolute, out url) || url.Scheme != "https" ||
 			url.Host != "server.studio.example" || url.Port != 443 || url.UserInfo != "" || url.Query != "" || url.Fragment != "" ||
 			url.AbsolutePath != "/updates/playtest/builds/" + r.sha256 + "/windows-x64.zip" ||
