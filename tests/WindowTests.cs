@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// The window's jobs and the launcher's own update, against the stand-in server (they need a display: xvfb-run).
+// What the window does, and the launcher's own update, against the stand-in server (they need a display: xvfb-run).
 public class WindowTests
 {
     static WindowTests()
